@@ -1,11 +1,12 @@
 using System.Diagnostics;
+using System.Xml.Linq;
 
 namespace PowerWiz_Install_AP_console.Tests;
 
 /// <summary>
 /// Runs the built launcher under mono, as a user would, from an installer folder made in a
-/// temporary directory, with the stand-ins in stubs/ and a registry folder of its own. The tests of
-/// one class run one at a time.
+/// temporary directory, with the stand-ins in stubs/, a registry folder and a Program Files folder of
+/// its own. The tests of one class run one at a time.
 /// </summary>
 public class LauncherTests : IDisposable
 {
@@ -15,6 +16,11 @@ public class LauncherTests : IDisposable
 
     string Installer => Path.Combine(temp, "installer");
     string Registry => Path.Combine(temp, "registry");
+    string ProgramFiles => Path.Combine(temp, "ProgramFiles");
+    string InstallFolder => Path.Combine(ProgramFiles, "BRIVERIA/PowerWiz/");
+
+    const string ProductKey = @"SOFTWARE\BRIVERIA\PowerWiz";
+    const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{B2DB883F-1AF3-4BE6-BE04-710D9C556C44}";
 
     public LauncherTests()
     {
@@ -27,6 +33,14 @@ public class LauncherTests : IDisposable
     {
         if (launcher is { HasExited: false })
             launcher.Kill();
+        // Waits until each is reaped too: the launcher stops the first process named PowerWiz, a
+        // zombie among them.
+        foreach (int id in PowerWizIds())
+        {
+            using var powerWiz = Process.GetProcessById(id);
+            powerWiz.Kill();
+            powerWiz.WaitForExit(10000);
+        }
         Directory.Delete(temp, true);
     }
 
@@ -38,6 +52,8 @@ public class LauncherTests : IDisposable
         {
             WorkingDirectory = Installer,
         };
+        info.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + info.Environment["PATH"];
+        info.Environment["PROGRAMFILES"] = ProgramFiles;
         info.Environment["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs");
         info.Environment["MONO_IOMAP"] = "all";
         info.Environment["MONO_REGISTRY_PATH"] = Registry;
@@ -47,6 +63,36 @@ public class LauncherTests : IDisposable
         info.Environment.Remove("LC_MESSAGES");
         launcher = Process.Start(info)!;
     }
+
+    void Run(string batSys)
+    {
+        Start(batSys);
+        Assert.True(launcher!.WaitForExit(60000));
+        Assert.Equal(0, launcher.ExitCode);
+    }
+
+    static string BatSys(string version, string movie = "intro.mp4") => $"[main]\nv={version}\n\n[PW-100]\nMovie={movie}\n";
+
+    /// <summary>Puts the stand-in package from stubs/, made over for that version, in the installer folder.</summary>
+    void Package(string name, string version)
+    {
+        string path = Path.Combine(Installer, name);
+        File.WriteAllText(path, File.ReadAllText(Path.Combine(Root, "stubs/130.msi")).Replace("1.3.0", version));
+        File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute);
+    }
+
+    XDocument? Key(string key)
+    {
+        string file = Path.Combine(Registry, "LocalMachine", key.Replace('\\', '/').ToLowerInvariant(), "values.xml");
+        return File.Exists(file) ? XDocument.Load(file) : null;
+    }
+
+    string? Value(string key, string name) =>
+        Key(key)?.Root!.Elements("value").SingleOrDefault(value => (string?)value.Attribute("name") == name)?.Value;
+
+    /// <summary>The processes running PowerWiz.exe from this test's install folder.</summary>
+    int[] PowerWizIds() => Process.GetProcessesByName("PowerWiz.exe").Select(process => process.Id)
+        .Where(id => File.ReadAllText($"/proc/{id}/cmdline").StartsWith(InstallFolder + "PowerWiz.exe")).ToArray();
 
     static string[] Xdotool(params string[] args)
     {
@@ -71,7 +117,8 @@ public class LauncherTests : IDisposable
     [InlineData("zh_TW.UTF-8", "警告")]
     public void UnsupportedComputerShowsWarningAndInstallsNothing(string language, string caption)
     {
-        Start("[main]\nv=V1.0.0\n\n[PW-100]\nMovie=\n", language);
+        Package("130.msi", "1.3.0");
+        Start(BatSys("V1.0.0", movie: ""), language);
 
         string? window = null;
         for (int i = 0; i < 120 && window == null; i++)
@@ -84,6 +131,70 @@ public class LauncherTests : IDisposable
 
         Assert.True(launcher!.WaitForExit(30000));
         Assert.Equal(0, launcher.ExitCode);
-        Assert.False(Directory.Exists(Path.Combine(Registry, "LocalMachine/software/briveria")));
+        Assert.Null(Key(ProductKey));
+        Assert.False(Directory.Exists(ProgramFiles));
+    }
+
+    [Fact]
+    public void FreshInstallTakesTheLargestNumberedPackageAndStartsPowerWiz()
+    {
+        Package("124.msi", "1.2.4");
+        Package("130.msi", "1.3.0");
+        Package("setup.msi", "1.4.0");
+        Run(BatSys("V2.0.1"));
+
+        Assert.Equal("1.3.0", Value(ProductKey, "AP_Version"));
+        Assert.Equal(BatSys("V2.0.1"), File.ReadAllText(InstallFolder + "bat.sys"));
+        Assert.Equal("V2.0.1", Value(UninstallKey, "DisplayVersion"));
+        Assert.Equal("V2.0.1", Value(ProductKey, "DisplayVersion"));
+        Assert.Single(PowerWizIds());
+    }
+
+    [Fact]
+    public void NoNumberedPackageInstallsNothing()
+    {
+        Package("setup.msi", "1.3.0");
+        Run(BatSys("V2.0.1"));
+
+        Assert.Null(Key(ProductKey));
+        Assert.False(Directory.Exists(ProgramFiles));
+    }
+
+    [Fact]
+    public void RerunWithoutNewerPackageKeepsVersionAndStartupAndRestartsPowerWiz()
+    {
+        Package("130.msi", "1.3.0");
+        Run(BatSys("V2.0.1"));
+        int old = Assert.Single(PowerWizIds());
+        XDocument product = Key(ProductKey)!;
+        product.Root!.Elements("value").Single(value => (string?)value.Attribute("name") == "Startup").Value = "0";
+        product.Save(Path.Combine(Registry, "LocalMachine/software/briveria/powerwiz/values.xml"));
+
+        Run(BatSys("V2.0.2"));
+
+        Assert.NotEqual(old, Assert.Single(PowerWizIds()));
+        Assert.Equal("1.3.0", Value(ProductKey, "AP_Version"));
+        Assert.Equal("0", Value(ProductKey, "Startup"));
+        Assert.Equal(BatSys("V2.0.2"), File.ReadAllText(InstallFolder + "bat.sys"));
+        Assert.Equal("V2.0.2", Value(UninstallKey, "DisplayVersion"));
+        Assert.Equal("V2.0.2", Value(ProductKey, "DisplayVersion"));
+    }
+
+    [Fact]
+    public void RerunWithNewerPackageStopsPowerWizAndUninstallsTheOldVersion()
+    {
+        Package("124.msi", "1.2.4");
+        Run(BatSys("V2.0.1"));
+        Assert.Single(PowerWizIds());
+        Package("130.msi", "1.3.0");
+
+        Run(BatSys("V2.0.1"));
+
+        // Under Mono the launcher keeps the product key as it first read it, so its wait for the
+        // uninstall times out and the newer package is not installed: the test checks no further.
+        Assert.Empty(PowerWizIds());
+        Assert.Null(Key(ProductKey));
+        Assert.Null(Key(UninstallKey));
+        Assert.False(Directory.Exists(InstallFolder));
     }
 }

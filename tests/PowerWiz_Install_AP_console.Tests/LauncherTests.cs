@@ -81,11 +81,9 @@ public class LauncherTests : IDisposable
         File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute);
     }
 
-    XDocument? Key(string key)
-    {
-        string file = Path.Combine(Registry, "LocalMachine", key.Replace('\\', '/').ToLowerInvariant(), "values.xml");
-        return File.Exists(file) ? XDocument.Load(file) : null;
-    }
+    string KeyFile(string key) => Path.Combine(Registry, "LocalMachine", key.Replace('\\', '/').ToLowerInvariant(), "values.xml");
+
+    XDocument? Key(string key) => File.Exists(KeyFile(key)) ? XDocument.Load(KeyFile(key)) : null;
 
     string? Value(string key, string name) =>
         Key(key)?.Root!.Elements("value").SingleOrDefault(value => (string?)value.Attribute("name") == name)?.Value;
@@ -168,7 +166,7 @@ public class LauncherTests : IDisposable
         int old = Assert.Single(PowerWizIds());
         XDocument product = Key(ProductKey)!;
         product.Root!.Elements("value").Single(value => (string?)value.Attribute("name") == "Startup").Value = "0";
-        product.Save(Path.Combine(Registry, "LocalMachine/software/briveria/powerwiz/values.xml"));
+        product.Save(KeyFile(ProductKey));
 
         Run(BatSys("V2.0.2"));
 

@@ -450,11 +450,12 @@ namespace PowerWiz_Install_AP_console
                 proc.StartInfo.LoadUserProfile = true;
                 proc.StartInfo.UseShellExecute = true;
                 // Shell execute lets the .msi open through its file association, with /qn for no
-                // UI and /norestart to block a reboot. Start does not wait, so completion is
-                // checked afterwards by polling.
+                // UI and /norestart to block a reboot. It waits for the installer to finish, however
+                // long it takes; the registry is polled afterwards.
                 proc.StartInfo.FileName = str_path + "\\" + p_filename;
                 proc.StartInfo.Arguments = string.Format("/qn /norestart");
                 proc.Start();
+                proc.WaitForExit();
             }
             catch
             {
@@ -465,9 +466,9 @@ namespace PowerWiz_Install_AP_console
         {
             try
             {
-                // Returns without waiting; My_uninstall_check polls the registry to see when
-                // removal is done.
-                System.Diagnostics.Process.Start("msiexec.exe", "/qn /norestart /uninstall {B2DB883F-1AF3-4BE6-BE04-710D9C556C44}");
+                // Waits for msiexec to finish, however long it takes; My_uninstall_check then
+                // confirms on the registry that the product is gone.
+                System.Diagnostics.Process.Start("msiexec.exe", "/qn /norestart /uninstall {B2DB883F-1AF3-4BE6-BE04-710D9C556C44}").WaitForExit();
             }
             catch
             {

@@ -73,11 +73,15 @@ public class LauncherTests : IDisposable
 
     static string BatSys(string version, string movie = "intro.mp4") => $"[main]\nv={version}\n\n[PW-100]\nMovie={movie}\n";
 
-    /// <summary>Puts the stand-in package from stubs/, made over for that version, in the installer folder.</summary>
-    void Package(string name, string version)
+    /// <summary>
+    /// Puts the stand-in package from stubs/, made over for that version, in the installer folder;
+    /// it takes that many seconds before it installs.
+    /// </summary>
+    void Package(string name, string version, int seconds = 0)
     {
         string path = Path.Combine(Installer, name);
-        File.WriteAllText(path, File.ReadAllText(Path.Combine(Root, "stubs/130.msi")).Replace("1.3.0", version));
+        File.WriteAllText(path, File.ReadAllText(Path.Combine(Root, "stubs/130.msi")).Replace("1.3.0", version)
+            .Replace("exec msiexec.exe", $"sleep {seconds}; exec msiexec.exe"));
         File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute);
     }
 
@@ -144,6 +148,18 @@ public class LauncherTests : IDisposable
         Assert.Equal("1.3.0", Value(ProductKey, "AP_Version"));
         Assert.Equal(BatSys("V2.0.1"), File.ReadAllText(InstallFolder + "bat.sys"));
         Assert.Equal("V2.0.1", Value(UninstallKey, "DisplayVersion"));
+        Assert.Equal("V2.0.1", Value(ProductKey, "DisplayVersion"));
+        Assert.Single(PowerWizIds());
+    }
+
+    [Fact]
+    public void FreshInstallWaitsForAPackageSlowerThanTheRegistryPoll()
+    {
+        // The launcher polls the registry for about ten seconds once the package is done.
+        Package("130.msi", "1.3.0", seconds: 12);
+        Run(BatSys("V2.0.1"));
+
+        Assert.Equal(BatSys("V2.0.1"), File.ReadAllText(InstallFolder + "bat.sys"));
         Assert.Equal("V2.0.1", Value(ProductKey, "DisplayVersion"));
         Assert.Single(PowerWizIds());
     }

@@ -132,12 +132,18 @@ namespace PowerWiz_Install_AP_console
                     //安裝個人化判斷 PowerWiz.exe檔 已經安裝完成
                     if (My_FileCopy_Wait(20, 100, m_reg_path + "PowerWiz.exe"))
                     {
-                        // Any failure in the copy or the registry steps is swallowed, so the
-                        // remaining steps are skipped without notice.
+                        // A failure in the copy is swallowed on its own, so the remaining steps
+                        // still run.
                         try
                         {
                             //直接覆蓋bat.sys
-                            File.Copy(str_path + "\\bat.sys", m_reg_path + "bat.sys", true);
+                            try
+                            {
+                                File.Copy(str_path + "\\bat.sys", m_reg_path + "bat.sys", true);
+                            }
+                            catch
+                            {
+                            }
 
                             //還原startup設定
                             if (i_install_mode == 1)
@@ -528,7 +534,7 @@ namespace PowerWiz_Install_AP_console
                         subKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{B2DB883F-1AF3-4BE6-BE04-710D9C556C44}";
                         Microsoft.Win32.RegistryKey aimdir = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(subKey);
                         aimdir.SetValue("DisplayVersion", reg_value);
-
+                        aimdir.Close();
 
                         //get key KEY_LOCAL_MACHINE\\SOFTWARE\\BRIVERIA\\PowerWiz
                         subKey = @"SOFTWARE\BRIVERIA\PowerWiz";

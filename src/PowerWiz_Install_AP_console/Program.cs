@@ -24,7 +24,7 @@ namespace PowerWiz_Install_AP_console
         [System.Runtime.InteropServices.DllImport("AsBatInfo.dll", EntryPoint = "Sys_GetInformation")]
         public static extern void Sys_GetInformation(ref SYS_INFO _SysInfo);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll ")]
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         public static extern int GetUserDefaultUILanguage();
 
         #endregion api_parameter

@@ -40,7 +40,7 @@ namespace PowerWiz_Install_AP_console
             str_model_name = my_get_bios_model_name();
             // The model is supported only if bat.sys has a non-empty "Movie" key under a section
             // named after the model.
-            if (my_modle_cmp(str_model_name))
+            if (my_model_cmp(str_model_name))
             {
                 my_setup();
             }
@@ -105,7 +105,7 @@ namespace PowerWiz_Install_AP_console
                     }
 
                     //保留startup設定
-                    str_oldReg = my_GeRegtValue();
+                    str_oldReg = my_GetRegValue();
 
                     //取得目前安裝的msi檔 和即將安裝的檔名 版本做比較（新版本大的do update,新版本小的do nothing）
                     if (My_check_msi_version(str_new_msi_file))
@@ -503,7 +503,7 @@ namespace PowerWiz_Install_AP_console
 
         }
 
-        static string my_GeRegtValue()
+        static string my_GetRegValue()
         {
             string reg_path = @"HKEY_LOCAL_MACHINE\SOFTWARE\BRIVERIA\PowerWiz";
             string reg_value = (string)Microsoft.Win32.Registry.GetValue(reg_path, "Startup", "-999");
@@ -567,7 +567,7 @@ namespace PowerWiz_Install_AP_console
 
             return str_model_name;
         }
-        static bool my_modle_cmp(string p_section)
+        static bool my_model_cmp(string p_section)
         {
             StringBuilder str_VideoLink = new StringBuilder(255);
             // Returns the number of characters copied; 0 means the key is missing or empty.

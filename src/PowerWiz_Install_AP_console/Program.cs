@@ -561,9 +561,9 @@ namespace PowerWiz_Install_AP_console
             Sys_GetInformation(ref stSysInfo);
             // Copies the 30 UTF-16 units as bytes, so the string keeps any trailing NUL
             // characters, and that string is then used as the ini section name.
-            byte[] byte_test = new byte[stSysInfo.wszModelName.Length * 2];
-            System.Buffer.BlockCopy(stSysInfo.wszModelName, 0, byte_test, 0, byte_test.Length);
-            str_model_name = System.Text.Encoding.Unicode.GetString(byte_test);
+            byte[] byte_model_name = new byte[stSysInfo.wszModelName.Length * 2];
+            System.Buffer.BlockCopy(stSysInfo.wszModelName, 0, byte_model_name, 0, byte_model_name.Length);
+            str_model_name = System.Text.Encoding.Unicode.GetString(byte_model_name);
 
             return str_model_name;
         }
@@ -571,8 +571,8 @@ namespace PowerWiz_Install_AP_console
         {
             StringBuilder str_VideoLink = new StringBuilder(255);
             // Returns the number of characters copied; 0 means the key is missing or empty.
-            int sVal = GetPrivateProfileString(p_section, "Movie", "", str_VideoLink, 255, ".\\bat.sys");
-            if (sVal > 0)
+            int i_length = GetPrivateProfileString(p_section, "Movie", "", str_VideoLink, 255, ".\\bat.sys");
+            if (i_length > 0)
             { return true; }
             else
             { return false; }

@@ -459,7 +459,7 @@ namespace PowerWiz_Install_AP_console
                 // UI and /norestart to block a reboot. It waits for the installer to finish, however
                 // long it takes; the registry is polled afterwards.
                 proc.StartInfo.FileName = str_path + "\\" + p_filename;
-                proc.StartInfo.Arguments = string.Format("/qn /norestart");
+                proc.StartInfo.Arguments = "/qn /norestart";
                 proc.Start();
                 proc.WaitForExit();
             }
